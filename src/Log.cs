@@ -26,7 +26,7 @@ namespace ConfigDocScan
                 FileMode.Append, FileAccess.Write, FileShare.Write,
                 bufferSize: 4096, useAsync: true))
             {
-                sourceStream.BeginWrite(encodedText, 0, encodedText.Length, null, null);
+                sourceStream.EndWrite(sourceStream.BeginWrite(encodedText, 0, encodedText.Length, null, null));
                 sourceStream.Flush();
             }
         }
