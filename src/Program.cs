@@ -129,7 +129,7 @@ namespace ConfigDocScan
                     isValid = false;
                 }
 
-                if (isValid && Path.GetExtension(args[INDEX_RUTAEXEDOCSCAN]) != ".exe")
+                if (isValid && !string.Equals(Path.GetExtension(args[INDEX_RUTAEXEDOCSCAN]), ".exe", StringComparison.OrdinalIgnoreCase))
                 {
                     Console.WriteLine("Parametro: [rutaExeDocScan], El archivo [{0}] debe ser un ejecutable (.exe)", args[INDEX_RUTAEXEDOCSCAN]);
                     isValid = false;
@@ -148,7 +148,7 @@ namespace ConfigDocScan
                 isValid = false;
             }
 
-            if (isValid && !string.IsNullOrEmpty(args[INDEX_RUTAICONO]) && Path.GetExtension(args[INDEX_RUTAICONO]) != ".ico")
+            if (isValid && !string.IsNullOrEmpty(args[INDEX_RUTAICONO]) && !string.Equals(Path.GetExtension(args[INDEX_RUTAICONO]), ".ico", StringComparison.OrdinalIgnoreCase))
             {
                 Console.WriteLine("Parametro: [rutaIcono], El archivo [{0}] debe ser un icono (.ico)", args[INDEX_RUTAICONO]);
                 isValid = false;
@@ -182,7 +182,7 @@ namespace ConfigDocScan
             ConfiguraHTTPLISTENER(comando);
 
             /*
-             * Permios de escritura en el directorio DocScan.
+             * Permios de escritura en los archivos del directorio DocScan, salvo los ejecutables.
              */
 
             EstablecePermisosDirDocScan(comando, rutaExeDocScan);
@@ -217,6 +217,7 @@ namespace ConfigDocScan
                         {
                             key.DeleteValue("DocScan");
                         }
+                        key.Close();
 
                         {
                             // Crear tarea programada.
@@ -256,9 +257,9 @@ namespace ConfigDocScan
                             ts.RootFolder.RegisterTaskDefinition(nombreTarea, currentTask);
 
                             //Crear el archivo cfg, para evitar que falle la aplicación
-                            if (!File.Exists("DocScanHub.cfg"))
+                            if (!File.Exists(Path.Combine(path, "DocScanHub.cfg")))
                             {
-                                var file = File.Create("DocScanHub.cfg");
+                                File.Create(Path.Combine(path, "DocScanHub.cfg")).Close();
                             }
 
                             //Iniciar la tarea en el preciso momento en el que se ejecuta
@@ -360,7 +361,10 @@ namespace ConfigDocScan
             {
                 process.CloseMainWindow();
                 process.WaitForExit(1000);
-                process.Kill();
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                }
             }
         }
 
@@ -372,7 +376,10 @@ namespace ConfigDocScan
             {
                 process.CloseMainWindow();
                 process.WaitForExit(1000);
-                process.Kill();
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                }
             }
         }
 
@@ -608,6 +615,7 @@ namespace ConfigDocScan
 
             string output = cmd.StandardOutput.ReadToEnd();
             cmd.WaitForExit();
+            cmd.Close();
 
             return output;
         }
@@ -646,7 +654,7 @@ namespace ConfigDocScan
                 case Comando.QuitarConfiguracion:
                     if (!rutaAccesoDirecto.EndsWith(".lnk"))
                     {
-                        rutaAccesoDirecto = Path.GetFullPath(Path.ChangeExtension(rutaAccesoDirecto, ".lnk"));
+                        rutaAccesoDirecto += ".lnk";
                     }
 
                     if (File.Exists(rutaAccesoDirecto))
@@ -680,11 +688,11 @@ namespace ConfigDocScan
                 var user = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
                 DirectorySecurity dSecurity = dInfo.GetAccessControl();
-                dSecurity.AddAccessRule(new FileSystemAccessRule(user, FileSystemRights.Modify, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow));
+                dSecurity.AddAccessRule(new FileSystemAccessRule(user, FileSystemRights.ReadAndExecute, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow));
                 dInfo.SetAccessControl(dSecurity);
 
-                // Establecer los persimos de los archivos.
-                var files = dInfo.GetFiles("*.*", SearchOption.AllDirectories);
+                // Establecer los persimos de los archivos, salvo los ejecutables (.exe, .dll), que solo se leen y ejecutan.
+                var files = dInfo.GetFiles("*.*", SearchOption.AllDirectories).Where(a => !new[] { ".exe", ".dll" }.Contains(a.Extension.ToLowerInvariant()));
 
                 foreach (var file in files)
                 {

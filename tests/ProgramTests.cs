@@ -101,11 +101,17 @@ namespace ConfigDocScan.Tests
             Process.Start("chmod", "+x \"" + rutaExe + "\"").WaitForExit();
             string tarea = Path.Combine(ejecucion.Temporal, "Tasks", "DocScanStart");
 
+            // Un DocScanHub en ejecución que se cierra en cuanto se le pide (sh recoge su salida al momento).
+            string rutaHub = Path.Combine(ejecucion.Directorio, "DocScanHub");
+            File.Copy("/bin/sleep", rutaHub);
+            Process hub = Process.Start("sh", "-c \"'" + rutaHub + "' 60 & wait\"");
+
             ejecucion.Ejecuta("Configurar", rutaExe, "DocScan", string.Empty);
 
+            Assert.True(hub.HasExited);
             Assert.Contains("Exec\t" + rutaExe + "\t\t" + directorioExe, File.ReadAllLines(tarea));
             Assert.True(File.Exists(Path.Combine(directorioExe, "marca.txt")));
-            Assert.True(File.Exists(Path.Combine(ejecucion.Actual, "DocScanHub.cfg")));
+            Assert.True(File.Exists(Path.Combine(directorioExe, "DocScanHub.cfg")));
             Assert.DoesNotContain("DocScan", File.ReadAllText(ejecucion.ValoresClave(ClaveRun)));
 
             ejecucion.Ejecuta("QuitarConfiguracion", rutaExe, "DocScan", string.Empty);
