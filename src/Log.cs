@@ -2,9 +2,7 @@ namespace ConfigDocScan
 {
     using System;
     using System.IO;
-    using System.Linq;
     using System.Text;
-    using Microsoft.Win32.TaskScheduler;
 
     public class Log
     {

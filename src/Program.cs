@@ -6,10 +6,7 @@ namespace ConfigDocScan
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
-    using System.Runtime.InteropServices.WindowsRuntime;
     using System.Security.AccessControl;
-    using System.Security.Cryptography;
-    using System.Security.Policy;
     using System.Security.Principal;
     using System.Threading;
     using System.Windows.Forms;
@@ -57,7 +54,7 @@ namespace ConfigDocScan
 
                 if (args.Length != 4)
                 {
-                    Console.WriteLine("Importante: Debe ejecutar esta aplicación como administrador y por linea de comandos (cmd).", Application.ProductName);
+                    Console.WriteLine("Importante: Debe ejecutar esta aplicación como administrador y por linea de comandos (cmd).");
                     Console.WriteLine();
                     Console.WriteLine("Modo de Ejecución:");
                     Console.WriteLine("{0}.exe \"{1}\" \"{2}\" \"{3}\" \"{4}\"", Application.ProductName, "Comando (Configurar, QuitarConfiguracion)", "Ruta completa ejecutable docScan", "Nombre acceso directo", "Ruta icono");
