@@ -309,7 +309,7 @@ namespace ConfigDocScan
 
         #region PermisosHttpListener
 
-        private static void ConfiguraHTTPLISTENER(Comando camandoAccion)
+        private static void ConfiguraHTTPLISTENER(Comando comando)
         {
             string httpListenerHTTP = "http://+:8098/";
             string httpListenerHTTPS = "https://+:8099/";
@@ -319,7 +319,7 @@ namespace ConfigDocScan
             string commandPermising = "http add urlacl url={0} user={1}";
             string commandRemove = "http delete urlacl url={0}";
 
-            switch (camandoAccion)
+            switch (comando)
             {
                 case Comando.Configurar:
                     // HTTP 
@@ -638,15 +638,15 @@ namespace ConfigDocScan
                         rutaAccesoDirecto += ".lnk";
                     }
 
-                    dynamic todayLink = shell.CreateShortcut(rutaAccesoDirecto);
-                    todayLink.TargetPath = rutaExeDocScan;
-                    todayLink.WorkingDirectory = @"c:\Windows";
+                    dynamic accesoDirecto = shell.CreateShortcut(rutaAccesoDirecto);
+                    accesoDirecto.TargetPath = rutaExeDocScan;
+                    accesoDirecto.WorkingDirectory = @"c:\Windows";
                     if (!string.IsNullOrEmpty(rutaIcono))
                     {
-                        todayLink.IconLocation = string.Format("{0},0", rutaIcono);
+                        accesoDirecto.IconLocation = string.Format("{0},0", rutaIcono);
                     }
 
-                    todayLink.Save();
+                    accesoDirecto.Save();
                     break;
                 case Comando.QuitarConfiguracion:
                     if (!rutaAccesoDirecto.EndsWith(".lnk"))
