@@ -44,7 +44,7 @@ namespace ConfigDocScan
                     /*
                      * Valida la instalación de Framework Zip Dotnet
                      */
-                    Program.LoadResume();
+                    LoadResume();
 
                     Console.WriteLine("ejecutando Validación de Instalación...");
                     Console.WriteLine("Presione cualquier tecla para salir...");
@@ -287,7 +287,7 @@ namespace ConfigDocScan
         {
             if (Is64BitSystem)
             {
-                RegistryKey key = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+                RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
                 key = key.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", true);
 
@@ -298,7 +298,7 @@ namespace ConfigDocScan
             }
             else
             {
-                RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", true);
+                RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", true);
 
                 if (key != null)
                 {
@@ -394,7 +394,7 @@ namespace ConfigDocScan
             bool? flagsChrome = false;
             bool requiredRestart = false;
 
-            RegistryKey baseRegistryKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+            RegistryKey baseRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
             
             try
             {
